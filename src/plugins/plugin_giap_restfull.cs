@@ -209,6 +209,7 @@ namespace plugins
       public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
       {
          Log.WriteLine("plugin_giap_restfull BeltaroEnviarLoteRpsSincrono " + VERSAO);
+         BeltaroEnviarLoteRps(envio, url, certificado, ref resposta);
 
       }
       public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
@@ -721,7 +722,7 @@ namespace plugins
             {
                vlrLiquido = vlrLiquido - valores.ValorCofins;
             }
-            if (valores.ValorIssSpecified)
+            if (valores.ValorInssSpecified)
             {
                vlrLiquido = vlrLiquido - valores.ValorInss;
             }
@@ -1066,7 +1067,7 @@ namespace plugins
                   Numero = int.Parse(rpsOrig.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero)
                },
                DataEmissao = rpsOrig.InfDeclaracaoPrestacaoServico.Rps.DataEmissao,
-               NaturezaOperacao = 1,
+               NaturezaOperacao = codigoMunicipioServico != codigoMunicipio ? 2 : retNatureazaOpInt(rpsOrig.InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS),
                OptanteSimplesNacional = rpsOrig.InfDeclaracaoPrestacaoServico.OptanteSimplesNacional,
                IncentivadorCultural = rpsOrig.InfDeclaracaoPrestacaoServico.IncentivoFiscal,
                Status = 1,
@@ -1078,10 +1079,11 @@ namespace plugins
                      ValorDeducoes = rpsOrig.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorDeducoes,
                      ValorPis = rpsOrig.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorPis,
                      ValorCofins = rpsOrig.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorCofins,
-                     ValorIss = rpsOrig.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorInss,
+                     ValorInss = rpsOrig.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorInss,
                      ValorIr = rpsOrig.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorIr,
                      ValorCsll = rpsOrig.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorCsll,
                      IssRetido = rpsOrig.InfDeclaracaoPrestacaoServico.Servico.IssRetido,
+                     ValorIss = rpsOrig.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorIss,
                      Aliquota = rpsOrig.InfDeclaracaoPrestacaoServico.Servico.Valores.Aliquota
                   },
                   ItemListaServico = rpsOrig.InfDeclaracaoPrestacaoServico.Servico.ItemListaServico,
