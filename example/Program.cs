@@ -16,7 +16,7 @@ namespace example
       public static int Main(string[] args)
       {
          Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
-         if (args.Length < 2 && (args.Length == 0 || args[0] != "versao"))
+         if (args.Length == 0)
          {
             Console.Error.WriteLine("uso: example.exe versao | numero N | enviar|sincrono|consultarlote|consultarrps|consultarnfse|cancelar URL ENVELOPE.xml");
             return 1;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using System.Threading;
 using example;
 using nfsecomum;
 using webservice;
@@ -49,7 +48,6 @@ namespace plugin_giap_restfull.Tests
       public PluginTests(ServicoEmTeste servico)
       {
          url = servico.Url;
-         Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
          Configura();
       }
 
