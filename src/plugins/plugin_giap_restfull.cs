@@ -188,10 +188,10 @@ namespace plugins
                   if (!codigoVerificacao.Equals(""))
                   {
                      XmlNodeList nodeNumeroNfse = doc.GetElementsByTagName("numeroNota", "*");
-                     GravaArquivo(chaveGuardar, chaveConsultaRps, nodeNumeroNfse[0].InnerText);
+                     GravaArquivo(chaveGuardar, chaveConsultaRps, nodeNumeroNfse.Count > 0 ? nodeNumeroNfse[0].InnerText : "");
                      Log.WriteLine("Gravou ConsultaPorRps:" + chaveGuardar);
                      chaveConsultaRps = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + nodeVerificacao[0].InnerText;
-                     GravaArquivo(chaveGuardar, chaveConsultaRps, nodeNumeroNfse[0].InnerText);
+                     GravaArquivo(chaveGuardar, chaveConsultaRps, nodeNumeroNfse.Count > 0 ? nodeNumeroNfse[0].InnerText : "");
                      Log.WriteLine("Gravou ConsultaLoteRps:" + chaveGuardar);
                      if (nodeNumeroNfse != null && nodeNumeroNfse.Count > 0)//número nota
                      {
@@ -341,7 +341,7 @@ namespace plugins
             reader.Close();
             achou = true;
             string[] partes = dado.Split('.');
-            dado = partes[0].Trim();
+            resultado = partes[0].Trim();
             dado1 = partes[1].Trim();
             dado2 = partes[2].Trim();
             dado3 = partes[3].Trim();
@@ -439,7 +439,7 @@ namespace plugins
             reader.Close();
             achou = true;
             string[] partes = dado.Split('.');
-            dado = partes[0].Trim();
+            resultado = partes[0].Trim();
             numeroNfse = partes[1].Trim();
             serieNfse = partes[2].Trim();
             tipoNfse = partes[3].Trim();
@@ -586,6 +586,16 @@ namespace plugins
                                        MontaRetCancelamento(envio) +
                                       "</CancelarNfseResposta>";
          }
+         else
+            resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n" +
+                             " <ListaMensagemRetorno>\n" +
+                             "  <MensagemRetorno>\n" +
+                             "   <Codigo>79</Codigo>\n" +
+                             "   <Mensagem>Retorno da Prefeitura fora do padrão de recebimento de um cancelamento</Mensagem>\n" +
+                             "   <Correcao>Verificar erro retornado da Prefeitura</Correcao>\n" +
+                             "  </MensagemRetorno>\n" +
+                             " </ListaMensagemRetorno>\n" +
+                       "</CancelarNfseResposta>";
 
       }
       public string retNatureazaOp(int ExigibilidadeISS)
@@ -669,7 +679,8 @@ namespace plugins
                             " <tns:NumeroLote>" + orig.LoteRps.NumeroLote + "</tns:NumeroLote>\n" +
                             " <tns:Cnpj>" + orig.LoteRps.CpfCnpj.Item + "</tns:Cnpj>\n" +
                             " <tns:InscricaoMunicipal>" + orig.LoteRps.InscricaoMunicipal + "</tns:InscricaoMunicipal>\n" +
-                            " <tns:QuantidadeRps>" + orig.LoteRps.QuantidadeRps + "</tns:QuantidadeRps>\n";
+                            " <tns:QuantidadeRps>" + orig.LoteRps.QuantidadeRps + "</tns:QuantidadeRps>\n" +
+                            " <tns:ListaRps>\n";
 
          for (int i = 0; i < orig.LoteRps.QuantidadeRps; i++)
          {
@@ -757,7 +768,7 @@ namespace plugins
             decimal outrosDesc = valores.DescontoIncondicionado + valores.DescontoCondicionado;
 
             int codMunicipioPrestador = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
-            int codMunicipioServico = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.CodigoMunicipio;
+            int codMunicipioServico = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.CodigoMunicipio;
 
             int codMunicipio = 0;
             if (codMunicipioPrestador == codMunicipioServico)
@@ -767,8 +778,7 @@ namespace plugins
             else
                codMunicipio = codMunicipioServico;
 
-            resultado += " <tns:ListaRps>\n" +
-                         "  <tns:Rps>\n" +
+            resultado += "  <tns:Rps>\n" +
                          "   <tipos:IdentificacaoRps>\n" +
                          "    <tipos:Numero>" + rps.IdentificacaoRps.Numero + "</tipos:Numero>\n" +
                          "    <tipos:Serie>" + rps.IdentificacaoRps.Serie + "</tipos:Serie>\n" +
@@ -849,7 +859,7 @@ namespace plugins
                }
                else
                {
-                  resultado += "<tipos:Cidade>" + chaveEnviaNomeCidade + "</tipos:Cidade>\n";
+                  resultado += "<tipos:Cidade>" + envio.ComplementoRps[i].NomeMunicipioTomador + "</tipos:Cidade>\n";
                }
                resultado += "     <tipos:Estado>" + tomador.Endereco.Uf + "</tipos:Estado>\n" +
                                              "     <tipos:Cep>" + tomador.Endereco.Cep + "</tipos:Cep>\n" +
@@ -865,11 +875,11 @@ namespace plugins
                }
                resultado += "   </tipos:Tomador>\n";
             }
-            resultado += "  </tns:Rps>\n" +
-                         " </tns:ListaRps>\n" +
-                         "</tns:EnviarLoteRpsEnvio>";
+            resultado += "  </tns:Rps>\n";
 
          }
+         resultado += " </tns:ListaRps>\n" +
+                      "</tns:EnviarLoteRpsEnvio>";
          return resultado;
       }
 
@@ -877,10 +887,9 @@ namespace plugins
       {
          string resultado = "<nfe>\n";
 
-         string nomeMunicipioPrestador = envio.ComplementoRps[0].NomeMunicipioTomador;
-
          for (int i = 0; i < orig.LoteRps.QuantidadeRps; i++)
          {
+            string nomeMunicipioPrestador = envio.ComplementoRps[i].NomeMunicipioTomador;
             tcInfRps rps = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
             tcInfDeclaracaoPrestacaoServico infServ = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
             tcDadosServico dadosServ = infServ.Servico;
@@ -902,7 +911,7 @@ namespace plugins
                resultado += "  <dadosServico>\n";
                if (envio.ComplementoLote.DadosPrestador.Endereco.Bairro != null)
                   resultado += "   <bairro>" + envio.ComplementoLote.DadosPrestador.Endereco.Bairro.Trim() + "</bairro>\n";
-               resultado += "   <cep>06707-000</cep>\n";
+               resultado += "   <cep>" + envio.ComplementoLote.DadosPrestador.Endereco.Cep + "</cep>\n";
                if (envio.ComplementoLote.DadosPrestador.Endereco.Cep != null)
                   resultado += "   <cidade>" + envio.ComplementoLote.NomeMunicipioPrestador.Trim() + "</cidade>\n";
                if (envio.ComplementoLote.DadosPrestador.Endereco.Complemento != null)
@@ -925,7 +934,7 @@ namespace plugins
                   resultado += "  <dadosServico>\n";
                   if (tomador.Endereco.Bairro != null)
                      resultado += "   <bairro>" + tomador.Endereco.Bairro.Trim() + "</bairro>\n";
-                  resultado += "   <cep>06722-555</cep>\n";
+                  resultado += "   <cep>" + tomador.Endereco.Cep + "</cep>\n";
                   if (nomeMunicipioPrestador != null)
                      resultado += "   <cidade>" + nomeMunicipioPrestador + "</cidade>\n";
                   if (tomador.Endereco.Complemento != null)
@@ -1034,9 +1043,9 @@ namespace plugins
                          "   <obs>" + envio.ComplementoRps[i].Observacao + "</obs>\n" +
                          "   <pisPasep>" + formataValor(valores.ValorPis) + "</pisPasep>\n" +
                          "  </detalheServico>\n" +
-                         " </notaFiscal>\n" +
-                         "</nfe>";
+                         " </notaFiscal>\n";
          }
+         resultado += "</nfe>";
 
          return resultado;
       }
@@ -1067,7 +1076,7 @@ namespace plugins
                   Numero = int.Parse(rpsOrig.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero)
                },
                DataEmissao = rpsOrig.InfDeclaracaoPrestacaoServico.Rps.DataEmissao,
-               NaturezaOperacao = codigoMunicipioServico != codigoMunicipio ? 2 : retNatureazaOpInt(rpsOrig.InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS),
+               NaturezaOperacao = rpsOrig.InfDeclaracaoPrestacaoServico.Servico.CodigoMunicipio != codigoMunicipio ? 2 : retNatureazaOpInt(rpsOrig.InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS),
                OptanteSimplesNacional = rpsOrig.InfDeclaracaoPrestacaoServico.OptanteSimplesNacional,
                IncentivadorCultural = rpsOrig.InfDeclaracaoPrestacaoServico.IncentivoFiscal,
                Status = 1,

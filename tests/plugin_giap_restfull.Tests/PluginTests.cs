@@ -148,6 +148,27 @@ namespace plugin_giap_restfull.Tests
       }
 
       [Fact]
+      public void LoteComDoisRpsNosLayouts3E2()
+      {
+         foreach (string layout in new[] { "", "2" })
+         {
+            Configura("VERSAO_LAYOUT;" + layout);
+            string protocolo = Valor(Emite(e =>
+            {
+               BeltaroEnviarLoteRpsEnvio outro = Program.Le<BeltaroEnviarLoteRpsEnvio>("enviar.xml");
+               outro.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = (++proximoRps).ToString();
+               e.EnviarLoteRpsEnvio.LoteRps.ListaRps = new[] { e.EnviarLoteRpsEnvio.LoteRps.ListaRps[0], outro.EnviarLoteRpsEnvio.LoteRps.ListaRps[0] };
+               e.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps = 2;
+               e.ComplementoRps = new[] { e.ComplementoRps[0], outro.ComplementoRps[0] };
+            }), "Protocolo");
+            Assert.StartsWith(protocolo + ".", Lote(protocolo)[0]);
+            string enviado = XmlEnviado();
+            Assert.Equal(2, Regex.Matches(enviado, "<(tns:Rps|notaFiscal)>").Count);
+            Assert.Equal(layout == "" ? 1 : 0, Regex.Matches(enviado, "<tns:ListaRps>").Count);
+         }
+      }
+
+      [Fact]
       public void Layout3DescontaInssSemIssDoValorLiquido()
       {
          Emite(e =>
