@@ -330,9 +330,9 @@ namespace plugins
          string numeroLote = "";
          if (ConsultarArquivo.Equals("sim"))
          {
-            string dado1 = "0";
-            string dado2 = "0";
-            string dado3 = "1";
+            string numeroNfse = "0";
+            string serieNfse = "0";
+            string tipoNfse = "1";
             string dado = "";
             StreamReader reader = new StreamReader(CaminhoLote(chaveConsulta));
             dado = reader.ReadLine();
@@ -342,9 +342,9 @@ namespace plugins
             achou = true;
             string[] partes = dado.Split('.');
             resultado = partes[0].Trim();
-            dado1 = partes[1].Trim();
-            dado2 = partes[2].Trim();
-            dado3 = partes[3].Trim();
+            numeroNfse = partes[1].Trim();
+            serieNfse = partes[2].Trim();
+            tipoNfse = partes[3].Trim();
          }
          else
          {
@@ -889,7 +889,7 @@ namespace plugins
 
          for (int i = 0; i < orig.LoteRps.QuantidadeRps; i++)
          {
-            string nomeMunicipioPrestador = envio.ComplementoRps[i].NomeMunicipioTomador;
+            string nomeMunicipioTomador = envio.ComplementoRps[i].NomeMunicipioTomador;
             tcInfRps rps = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
             tcInfDeclaracaoPrestacaoServico infServ = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
             tcDadosServico dadosServ = infServ.Servico;
@@ -935,8 +935,8 @@ namespace plugins
                   if (tomador.Endereco.Bairro != null)
                      resultado += "   <bairro>" + tomador.Endereco.Bairro.Trim() + "</bairro>\n";
                   resultado += "   <cep>" + tomador.Endereco.Cep + "</cep>\n";
-                  if (nomeMunicipioPrestador != null)
-                     resultado += "   <cidade>" + nomeMunicipioPrestador + "</cidade>\n";
+                  if (nomeMunicipioTomador != null)
+                     resultado += "   <cidade>" + nomeMunicipioTomador + "</cidade>\n";
                   if (tomador.Endereco.Complemento != null)
                      resultado += "   <complemento>" + tomador.Endereco.Complemento.Trim() + "</complemento>\n";
                   if (tomador.Endereco.Endereco != null)
@@ -964,7 +964,7 @@ namespace plugins
                resultado += "  <dadosTomador>\n" +
                              "   <bairro>" + tomador.Endereco.Bairro.Trim() + "</bairro>\n" +
                              "   <cep>" + tomador.Endereco.Cep.ToString().Trim() + "</cep>\n" +
-                             "   <cidade>" + nomeMunicipioPrestador + "</cidade>\n" +
+                             "   <cidade>" + nomeMunicipioTomador + "</cidade>\n" +
                              "   <complemento>" + tomador.Endereco.Complemento + "</complemento>\n" +
                              "   <documento>" + tomador.IdentificacaoTomador.CpfCnpj.Item + "</documento>\n";
                if (tomador.Contato != null)
@@ -1200,15 +1200,15 @@ namespace plugins
             XmlNodeList nfsenum = doc.GetElementsByTagName("numeroNota", "*");
             XmlNodeList dataEmissaoNfse = doc.GetElementsByTagName("dataEmissao", "*");
             XmlNodeList HoraEmissaoNfse = doc.GetElementsByTagName("horaEmissao", "*");
-            XmlNodeList codVerificacaoNfse = doc.GetElementsByTagName("codigoVerificacao", "*");
-            XmlNodeList codigoVerificacaoNfse = doc.GetElementsByTagName("codVerificacao", "*");
+            XmlNodeList codigoVerificacaoNfse = doc.GetElementsByTagName("codigoVerificacao", "*");
+            XmlNodeList codVerificacaoNfse = doc.GetElementsByTagName("codVerificacao", "*");
 
             if (nfsenum != null && nfsenum.Count > 0)
                numeroNfse = nfsenum[0].InnerText;
-            if (codVerificacaoNfse != null && codVerificacaoNfse.Count > 0)
-               codVerificacao = codVerificacaoNfse[0].InnerText;
             if (codigoVerificacaoNfse != null && codigoVerificacaoNfse.Count > 0)
                codVerificacao = codigoVerificacaoNfse[0].InnerText;
+            if (codVerificacaoNfse != null && codVerificacaoNfse.Count > 0)
+               codVerificacao = codVerificacaoNfse[0].InnerText;
 
             if (dataEmissaoNfse != null && dataEmissaoNfse.Count > 0)
             {
