@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace plugin_giap_restfull_v4
 {
     using System;

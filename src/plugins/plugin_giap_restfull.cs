@@ -35,7 +35,7 @@ namespace plugins
          int i = 0;
          if (numeroNfse.Trim().Length > 11)
          {
-            numeroNfse = (long.Parse(numeroNfse.Substring(4))).ToString();
+            numeroNfse = long.Parse(numeroNfse.Substring(4)).ToString();
          }
          if (numeroNfse != null && numeroNfse != "")
             i = int.Parse(numeroNfse);
@@ -179,8 +179,7 @@ namespace plugins
                                    " <DataRecebimento>" + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss") + "</DataRecebimento>\n" +
                                    " <Protocolo>" + codigoVerificacao + "</Protocolo>\n" +
                                  "</EnviarLoteRpsResposta>";
-                  string chaveConsultaRps = "";
-                  chaveConsultaRps = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie.Trim() + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero.Trim();
+                  string chaveConsultaRps = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie.Trim() + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero.Trim();
                   string chaveGuardar = codigoVerificacao + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero.Trim() + "." +
                         envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie.Trim() + "." +
                                       envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo.ToString().Trim();
@@ -215,7 +214,7 @@ namespace plugins
       public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
       {
          Log.WriteLine("plugin_giap_restfull BeltaroConsultarLoteRps " + VERSAO);
-         string ConsultarArquivo = Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, "ConsultarArquivo"); ;
+         string ConsultarArquivo = Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, "ConsultarArquivo");
 
          string versaoLayout = Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, "VERSAO_LAYOUT");
 
@@ -831,7 +830,7 @@ namespace plugins
                          "    <tipos:Cnpj>" + infServ.Prestador.CpfCnpj.Item + "</tipos:Cnpj>\n" +
                          "    <tipos:InscricaoMunicipal>" + infServ.Prestador.InscricaoMunicipal + "</tipos:InscricaoMunicipal>\n" +
                          "   </tipos:Prestador>\n";
-            if ((infServ.Tomador) != null)
+            if (infServ.Tomador != null)
             {
 
                nfsetipos.tcDadosTomador tomador = infServ.Tomador;
@@ -842,7 +841,7 @@ namespace plugins
                                              "      <tipos:Cnpj>" + tomador.IdentificacaoTomador.CpfCnpj.Item + "</tipos:Cnpj>\n" +
                                              "     </tipos:CpfCnpj>\n";
                if (tomador.IdentificacaoTomador.InscricaoMunicipal != null)
-                  resultado += "     <tipos:InscricaoMunicipal>" + tomador.IdentificacaoTomador.InscricaoMunicipal.ToString() + "</tipos:InscricaoMunicipal>\n";
+                  resultado += "     <tipos:InscricaoMunicipal>" + tomador.IdentificacaoTomador.InscricaoMunicipal + "</tipos:InscricaoMunicipal>\n";
                else
                   resultado += "     <tipos:InscricaoMunicipal/>\n";
                resultado += "    </tipos:IdentificacaoTomador>\n" +
@@ -927,7 +926,7 @@ namespace plugins
             }
             else
             {
-               if ((infServ.Tomador) != null)
+               if (infServ.Tomador != null)
                {
                   nfsetipos.tcDadosTomador tomador = infServ.Tomador;
 
@@ -950,7 +949,7 @@ namespace plugins
                }
             }
 
-            if ((infServ.Tomador) != null)
+            if (infServ.Tomador != null)
             {
                nfsetipos.tcDadosTomador tomador = infServ.Tomador;
 
@@ -963,7 +962,7 @@ namespace plugins
 
                resultado += "  <dadosTomador>\n" +
                              "   <bairro>" + tomador.Endereco.Bairro.Trim() + "</bairro>\n" +
-                             "   <cep>" + tomador.Endereco.Cep.ToString().Trim() + "</cep>\n" +
+                             "   <cep>" + tomador.Endereco.Cep.Trim() + "</cep>\n" +
                              "   <cidade>" + nomeMunicipioTomador + "</cidade>\n" +
                              "   <complemento>" + tomador.Endereco.Complemento + "</complemento>\n" +
                              "   <documento>" + tomador.IdentificacaoTomador.CpfCnpj.Item + "</documento>\n";
@@ -1063,7 +1062,7 @@ namespace plugins
                QuantidadeRps = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps.Length,
                ListaRps = new ListaRps
                {
-                  Rps = new System.Collections.Generic.List<Rps>()
+                  Rps = new List<Rps>()
                }
             }
          };
@@ -1304,7 +1303,7 @@ namespace plugins
          catch
          {
             achou = false;
-            return resultado = "<ListaMensagemRetorno>\n" +
+            return "<ListaMensagemRetorno>\n" +
                                      "<MensagemRetorno\n><Codigo>99</Codigo>\n" +
                                      "<Mensagem>\nArquivo " + chave + " não encontrado na pasta lotes!\n" +
                                      "</Mensagem>\n" +
