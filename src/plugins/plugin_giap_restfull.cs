@@ -219,31 +219,31 @@ namespace plugins
          string versaoLayout = Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, "VERSAO_LAYOUT");
 
          bool achou = false;
-         string numeroNfse = "0";
-         string serieNfse = "0";
-         string tipoNfse = "1";
+         string numeroRps = "0";
+         string serieRps = "0";
+         string tipoRps = "1";
          string chaveConsulta = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item.Trim() + "." + envio.ConsultarLoteRpsEnvio.Protocolo.Trim();
-         string numeroRps = "";
+         string dataNfse = "";
          string resultado = "";
-         string numeroLote = "";
+         string numeroNfse = "";
          if (ConsultarArquivo.Equals("sim"))
          {
             string dado = "";
             StreamReader reader = new StreamReader(CaminhoLote(chaveConsulta));
             dado = reader.ReadLine();
-            numeroRps = reader.ReadLine();
-            numeroLote = reader.ReadLine();
+            dataNfse = reader.ReadLine();
+            numeroNfse = reader.ReadLine();
             reader.Close();
             achou = true;
             string[] partes = dado.Split('.');
             dado = partes[0].Trim();
-            numeroNfse = partes[1].Trim();
-            serieNfse = partes[2].Trim();
-            tipoNfse = partes[3].Trim();
+            numeroRps = partes[1].Trim();
+            serieRps = partes[2].Trim();
+            tipoRps = partes[3].Trim();
          }
          else
          {
-            resultado = BuscaCodVerificacaoArquivo(chaveConsulta, ref achou, ref numeroNfse, ref serieNfse, ref tipoNfse);
+            resultado = BuscaCodVerificacaoArquivo(chaveConsulta, ref achou, ref numeroRps, ref serieRps, ref tipoRps);
          }
          if (!achou)
          {
@@ -280,7 +280,7 @@ namespace plugins
                resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n" +
                                 " <Situacao>4</Situacao>\n" +
                                 "<ListaNfse>\n " +
-                                     MontaCompNfse(respPefeitura, numeroNfse, serieNfse, tipoNfse, numeroRps, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, numeroLote) +
+                                     MontaCompNfse(respPefeitura, numeroRps, serieRps, tipoRps, dataNfse, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, numeroNfse) +
                                 "</ListaNfse>\n" +
                           "</ConsultarLoteRpsResposta>";
 
@@ -326,24 +326,24 @@ namespace plugins
          string chaveConsulta = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item.Trim() + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie.Trim() + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero.Trim();
          string resultado = "";
          string dataNfse = "";
-         string numeroLote = "";
+         string numeroNfse = "";
          if (ConsultarArquivo.Equals("sim"))
          {
-            string numeroNfse = "0";
-            string serieNfse = "0";
-            string tipoNfse = "1";
+            string numeroRps = "0";
+            string serieRps = "0";
+            string tipoRps = "1";
             string dado = "";
             StreamReader reader = new StreamReader(CaminhoLote(chaveConsulta));
             dado = reader.ReadLine();
             dataNfse = reader.ReadLine();
-            numeroLote = reader.ReadLine();
+            numeroNfse = reader.ReadLine();
             reader.Close();
             achou = true;
             string[] partes = dado.Split('.');
             resultado = partes[0].Trim();
-            numeroNfse = partes[1].Trim();
-            serieNfse = partes[2].Trim();
-            tipoNfse = partes[3].Trim();
+            numeroRps = partes[1].Trim();
+            serieRps = partes[2].Trim();
+            tipoRps = partes[3].Trim();
          }
          else
          {
@@ -381,7 +381,7 @@ namespace plugins
             if (ConsultarArquivo.Equals("sim") || (nodesNotaExiste[0].InnerText.Trim().ToUpper().Equals("SIM")))
             {
                resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n " +
-                                   MontaCompNfse(respPefeitura, envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero, envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie.Trim(), envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Tipo.ToString(), dataNfse, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item, numeroLote) +
+                                   MontaCompNfse(respPefeitura, envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero, envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie.Trim(), envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Tipo.ToString(), dataNfse, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item, numeroNfse) +
                           "</ConsultarNfseRpsResposta>";
             }
             else
@@ -415,9 +415,9 @@ namespace plugins
       {
          Log.WriteLine("plugin_giap_restfull BeltaroConsultarNfse " + VERSAO);
          bool achou = false;
-         string numeroNfse = "0";
-         string serieNfse = "0";
-         string tipoNfse = "1";
+         string numeroRps = "0";
+         string serieRps = "0";
+         string tipoRps = "1";
          string numeroNota = Funcoes.FunGenericas.VerificaNumeroNfseParam(envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item, envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial.Trim());
 
          string ConsultarArquivo = Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item, "ConsultarArquivo");
@@ -425,27 +425,27 @@ namespace plugins
          string versaoLayout = Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item, "VERSAO_LAYOUT");
 
          string chaveConsulta = envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item + "." + numeroNota.Trim();
-         string numeroRps = "";
-         string resultado = "";
          string dataNfse = "";
+         string resultado = "";
+         string numeroNfse = "";
          if (ConsultarArquivo.Equals("sim"))
          {
             string dado = "";
             StreamReader reader = new StreamReader(CaminhoLote(chaveConsulta));
             dado = reader.ReadLine();
-            numeroRps = reader.ReadLine();
             dataNfse = reader.ReadLine();
+            numeroNfse = reader.ReadLine();
             reader.Close();
             achou = true;
             string[] partes = dado.Split('.');
             resultado = partes[0].Trim();
-            numeroNfse = partes[1].Trim();
-            serieNfse = partes[2].Trim();
-            tipoNfse = partes[3].Trim();
+            numeroRps = partes[1].Trim();
+            serieRps = partes[2].Trim();
+            tipoRps = partes[3].Trim();
          }
          else
          {
-            resultado = BuscaCodVerificacaoArquivo(chaveConsulta, ref achou, ref numeroNfse, ref serieNfse, ref tipoNfse);
+            resultado = BuscaCodVerificacaoArquivo(chaveConsulta, ref achou, ref numeroRps, ref serieRps, ref tipoRps);
          }
          if (!achou)
          {
@@ -482,7 +482,7 @@ namespace plugins
             {
                resposta = "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n" +
                                 " <ListaNfse>\n " +
-                                     MontaCompNfse(respPefeitura, numeroNfse, serieNfse, tipoNfse, numeroRps, envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item, dataNfse) +
+                                     MontaCompNfse(respPefeitura, numeroRps, serieRps, tipoRps, dataNfse, envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item, numeroNfse) +
                                 " </ListaNfse>\n" +
                           "</ConsultarNfseFaixaResposta>";
             }
